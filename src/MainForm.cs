@@ -146,9 +146,8 @@ namespace ZalraRix
                 throw new InvalidOperationException(csHataMesaji);
             }
 
-            string apiBase = ApiBaseUrl.Trim().TrimEnd('/');
-            string kod = ApiKod;
-            string sifre = ApiSifre;
+            string apiBase, kod, sifre;
+            GalraviaIniReader.ReadEfaturaExportSection(_iniPath, out apiBase, out kod, out sifre);
 
             AppendLog("Veritabanı bağlantısı deneniyor…");
             stsConnection.Text = "Bağlantı: veritabanı deneniyor…";
