@@ -40,7 +40,10 @@ namespace ZalraRix.Tests
                             DateTime deadline = DateTime.Now.AddMinutes(2);
                             timer.Tick += (s, e) =>
                             {
-                                if (done(form) || DateTime.Now > deadline)
+                                bool stop;
+                                try { stop = done(form) || DateTime.Now > deadline; }
+                                catch (Exception ex) { error = ex; stop = true; }
+                                if (stop)
                                 {
                                     timer.Stop();
                                     form.Close();
