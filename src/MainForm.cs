@@ -164,23 +164,23 @@ namespace ZalraRix
             string outZipPath = Path.Combine(_appRoot ?? Application.StartupPath, "EFaturaUsersExport.zip");
             AppendLog("Hedef zip: " + outZipPath);
 
-            await Task.Run(() =>
-            {
-                using (var conn = new SqlConnection(sqlConnStr))
-                {
-                    conn.Open();
-                    EnsureTable(conn);
-                    ClearCariEfaturaTable(conn);
-                }
-            }).ConfigureAwait(true);
-            AppendLog("TBL_CARI_EFATURA içeriği temizlendi (TRUNCATE veya DELETE).");
-
             long? totalRows = null;
             long inserted = 0;
             int page = 1;
 
+            // Temizleme ve tüm sayfalar tek işlemde: bir sayfa hata verirse işlem geri alınır, eski satırlar kalır.
+            using (var conn = new SqlConnection(sqlConnStr))
+            using (SqlTransaction tran = await Task.Run(() =>
+            {
+                conn.Open();
+                EnsureTable(conn);
+                SqlTransaction t = conn.BeginTransaction();
+                ClearCariEfaturaTable(conn, t);
+                return t;
+            }).ConfigureAwait(true))
             using (var http = new HttpClient())
             {
+                AppendLog("TBL_CARI_EFATURA içeriği temizlendi (TRUNCATE veya DELETE).");
                 http.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", "Bearer " + token);
                 http.Timeout = TimeSpan.FromMinutes(30);
 
@@ -242,14 +242,7 @@ namespace ZalraRix
                         }
 
                         // Aynı sayfayı hemen SQL'e yaz (bulk insert) - API -> JSON -> DB, sayfa sayfa ilerler.
-                        await Task.Run(() =>
-                        {
-                            using (var conn = new SqlConnection(sqlConnStr))
-                            {
-                                conn.Open();
-                                BulkInsertRows(conn, rows);
-                            }
-                        }).ConfigureAwait(true);
+                        await Task.Run(() => BulkInsertRows(conn, tran, rows)).ConfigureAwait(true);
 
                         inserted += rows.Count;
 
@@ -269,6 +262,8 @@ namespace ZalraRix
                         page++;
                     }
                 }
+
+                await Task.Run(() => tran.Commit()).ConfigureAwait(true);
             }
 
             AppendLog("Tamamlandı. Toplam yazılan satır: " + inserted);
@@ -378,7 +373,7 @@ namespace ZalraRix
         /// tablosuna ekler. Veriyi ayrı bir Insert'le satır satır göndermek yerine, SqlBulkCopy paketleri sunucuya
         /// toplu iletir. Uzun veri alanları (ALIAS, IDENTIFIER, TYPE) şemadaki kolon uzunluğuna kırpılır.
         /// </summary>
-        private static void BulkInsertRows(SqlConnection conn, IList<EfaturaUserRow> rows)
+        private static void BulkInsertRows(SqlConnection conn, SqlTransaction tran, IList<EfaturaUserRow> rows)
         {
             if (rows == null || rows.Count == 0)
             {
@@ -389,7 +384,7 @@ namespace ZalraRix
             {
                 int take = Math.Min(BulkInsertBatchSize, rows.Count - offset);
                 using (DataTable dt = BuildBulkDataTable(rows, offset, take))
-                using (var bulk = new SqlBulkCopy(conn, SqlBulkCopyOptions.TableLock, null))
+                using (var bulk = new SqlBulkCopy(conn, SqlBulkCopyOptions.TableLock, tran))
                 {
                     bulk.DestinationTableName = "dbo.TBL_CARI_EFATURA";
                     bulk.BatchSize = BulkInsertBatchSize;
@@ -454,18 +449,18 @@ namespace ZalraRix
             return s;
         }
 
-        private static void ClearCariEfaturaTable(SqlConnection conn)
+        private static void ClearCariEfaturaTable(SqlConnection conn, SqlTransaction tran)
         {
             try
             {
-                using (var cmd = new SqlCommand("TRUNCATE TABLE dbo.TBL_CARI_EFATURA;", conn))
+                using (var cmd = new SqlCommand("TRUNCATE TABLE dbo.TBL_CARI_EFATURA;", conn, tran))
                 {
                     cmd.ExecuteNonQuery();
                 }
             }
             catch (SqlException)
             {
-                using (var cmd = new SqlCommand("DELETE FROM dbo.TBL_CARI_EFATURA;", conn))
+                using (var cmd = new SqlCommand("DELETE FROM dbo.TBL_CARI_EFATURA;", conn, tran))
                 {
                     cmd.ExecuteNonQuery();
                 }

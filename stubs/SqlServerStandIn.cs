@@ -2,8 +2,10 @@
  * Stand-in for SQL Server (TDS 7.4 on 127.0.0.1), serving what Mono's System.Data.SqlClient sends
  * for this program's calls and no more: PRELOGIN (encryption not supported), LOGIN7 checked
  * against the user and password it was given at its start, the table DDL of EnsureTable, TRUNCATE
- * TABLE and DELETE FROM, SqlBulkCopy's metadata query, "insert bulk" and bulk-load rows, and the
- * attention that SqlBulkCopy sends when it is done.
+ * TABLE and DELETE FROM, SqlBulkCopy's metadata query, "insert bulk" and bulk-load rows, the
+ * attention that SqlBulkCopy sends when it is done, and the transaction manager's begin, commit and
+ * rollback. A rollback, or a connection closed inside a transaction, puts back the rows each table
+ * had when the transaction began.
  * Tables live in memory; after each change a table is written to <storeDir>/<table>.tsv, a header
  * line and one tab-separated line a row. Its collation is Turkish_CI_AS, so varchar is code page 1254.
  */
@@ -87,6 +89,7 @@ namespace ZalraRix.Stubs
         private void Serve(TcpClient client)
         {
             Table bulkTarget = null;
+            Dictionary<Table, Table> undo = null; // in a transaction: each changed table as it was at its begin
             using (client)
             using (NetworkStream stream = client.GetStream())
             {
@@ -120,9 +123,11 @@ namespace ZalraRix.Stubs
                             try
                             {
                                 if (type == 0x01)
-                                    bulkTarget = Batch(w, msg, bulkTarget);
+                                    bulkTarget = Batch(w, msg, bulkTarget, undo);
                                 else if (type == 0x07 && bulkTarget != null)
-                                    WriteDone(w, 0x10, BulkLoad(msg, bulkTarget));
+                                    WriteDone(w, 0x10, BulkLoad(msg, bulkTarget, undo));
+                                else if (type == 0x0E)
+                                    undo = TransactionRequest(w, msg, undo);
                                 else if (type == 0x06)
                                     WriteDone(w, 0x20, 0);
                                 else
@@ -143,10 +148,62 @@ namespace ZalraRix.Stubs
                 {
                     // the client closed the connection
                 }
+                finally
+                {
+                    Rollback(undo);
+                }
             }
         }
 
-        private Table Batch(BinaryWriter w, byte[] msg, Table bulkTarget)
+        /// <summary>Serves TM_BEGIN_XACT (5), TM_COMMIT_XACT (7) and TM_ROLLBACK_XACT (8); returns the new undo map.</summary>
+        private Dictionary<Table, Table> TransactionRequest(BinaryWriter w, byte[] msg, Dictionary<Table, Table> undo)
+        {
+            ushort request = BitConverter.ToUInt16(msg, BitConverter.ToInt32(msg, 0));
+            Console.WriteLine("sql: transaction request " + request);
+            byte[] descriptor = BitConverter.GetBytes(1L);
+            if (request == 5 && undo == null)
+            {
+                WriteEnvChange(w, 8, descriptor, new byte[0]);
+                undo = new Dictionary<Table, Table>();
+            }
+            else if ((request == 7 || request == 8) && undo != null)
+            {
+                if (request == 8)
+                    Rollback(undo);
+                WriteEnvChange(w, (byte)(request + 2), new byte[0], descriptor);
+                undo = null;
+            }
+            else
+            {
+                throw new SqlError(3902, "The stand-in does not serve transaction request " + request + " here.");
+            }
+            WriteDone(w, 0, 0);
+            return undo;
+        }
+
+        /// <summary>Keeps a copy of the table as it was before its first change in the transaction.</summary>
+        private static void Touch(Dictionary<Table, Table> undo, Table table)
+        {
+            if (undo != null && !undo.ContainsKey(table))
+                undo.Add(table, new Table { Rows = new List<object[]>(table.Rows), NextId = table.NextId });
+        }
+
+        private void Rollback(Dictionary<Table, Table> undo)
+        {
+            if (undo == null)
+                return;
+            lock (_tables)
+            {
+                foreach (KeyValuePair<Table, Table> saved in undo)
+                {
+                    saved.Key.Rows = saved.Value.Rows;
+                    saved.Key.NextId = saved.Value.NextId;
+                    Save(saved.Key);
+                }
+            }
+        }
+
+        private Table Batch(BinaryWriter w, byte[] msg, Table bulkTarget, Dictionary<Table, Table> undo)
         {
             int headers = BitConverter.ToInt32(msg, 0);
             string sql = Encoding.Unicode.GetString(msg, headers, msg.Length - headers).Trim();
@@ -182,6 +239,7 @@ namespace ZalraRix.Stubs
                 int count;
                 lock (_tables)
                 {
+                    Touch(undo, table);
                     count = table.Rows.Count;
                     table.Rows.Clear();
                     if (m.Groups[1].Value.StartsWith("T", StringComparison.OrdinalIgnoreCase))
@@ -195,7 +253,7 @@ namespace ZalraRix.Stubs
                 Table table = Find(m.Groups[1].Value);
                 WriteColMetadata(w, new[] { new Column { Name = "", Type = "int" } });
                 w.Write((byte)0xD1);
-                w.Write(0);
+                w.Write(undo == null ? 0 : 1);
                 WriteDone(w, 0x11, 1);
                 WriteColMetadata(w, table.Columns);
                 WriteDone(w, 0x01, 0);
@@ -230,7 +288,7 @@ namespace ZalraRix.Stubs
         }
 
         /// <summary>Reads the bulk-load message: the client's COLMETADATA, its ROW tokens and DONE.</summary>
-        private int BulkLoad(byte[] msg, Table table)
+        private int BulkLoad(byte[] msg, Table table, Dictionary<Table, Table> undo)
         {
             var r = new BinaryReader(new MemoryStream(msg), Encoding.Unicode);
             if (r.ReadByte() != 0x81)
@@ -270,6 +328,7 @@ namespace ZalraRix.Stubs
 
             lock (_tables)
             {
+                Touch(undo, table);
                 int identity = table.Columns.FindIndex(c => c.Identity);
                 foreach (object[] row in rows)
                 {
@@ -391,6 +450,17 @@ namespace ZalraRix.Stubs
             w.Write(name);
             w.Write(new byte[] { 15, 0, 0x07, 0xD0 });
             WriteDone(w, 0, 0);
+        }
+
+        private static void WriteEnvChange(BinaryWriter w, byte type, byte[] newValue, byte[] oldValue)
+        {
+            w.Write((byte)0xE3);
+            w.Write((ushort)(3 + newValue.Length + oldValue.Length));
+            w.Write(type);
+            w.Write((byte)newValue.Length);
+            w.Write(newValue);
+            w.Write((byte)oldValue.Length);
+            w.Write(oldValue);
         }
 
         private static void WriteColMetadata(BinaryWriter w, IList<Column> columns)

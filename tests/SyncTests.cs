@@ -40,13 +40,13 @@ namespace ZalraRix.Tests
             _standIns = standIns;
         }
 
-        private static void PlaceIni(string sifre)
+        private static void PlaceIni(string sifre, int servicePort = 18091)
         {
             FormRunner.PlaceIni("GalraVia.ini",
                 "[SETTINGS]",
                 "CONNSTR=Provider=SQLOLEDB.1;Password=gizli;Persist Security Info=True;User ID=sa;Initial Catalog=DB;Data Source=127.0.0.1,14391",
                 "[EFATURA_EXPORT]",
-                "APIURL=http://127.0.0.1:18091/",
+                "APIURL=http://127.0.0.1:" + servicePort + "/",
                 "APIKOD=ADMIN",
                 "APISIFRE=" + sifre);
         }
@@ -101,6 +101,47 @@ namespace ZalraRix.Tests
             Assert.Contains("EFATURAGUNCELTARIH=" + DateTime.Today.ToShortDateString(),
                 File.ReadAllLines(Path.Combine(Application.StartupPath, "GalraVia.ini")));
             FormRunner.PlaceIni(null);
+        }
+
+        [Fact]
+        public void AFailedPageLeavesTheTableAsItWas()
+        {
+            JArray users = JArray.Parse(File.ReadAllText("users.json"));
+            users[2]["CREATEDATE"] = null;
+            string brokenUsers = Path.Combine(_standIns.StoreDir, "users-with-a-broken-page-2.json");
+            File.WriteAllText(brokenUsers, users.ToString());
+            var brokenService = new EFaturaServiceStandIn(18092, "ADMIN", "dogru", brokenUsers, 2);
+            brokenService.Start();
+            PlaceIni("dogru");
+            string table = Path.Combine(_standIns.StoreDir, "TBL_CARI_EFATURA.tsv");
+            string[] before = null;
+            string log = null;
+            try
+            {
+                FormRunner.Run(Click, f =>
+                {
+                    if (!FormRunner.Find(f, "btnSync").Enabled)
+                        return false;
+                    if (before == null)
+                    {
+                        before = File.ReadAllLines(table);
+                        PlaceIni("dogru", 18092);
+                        Click(f);
+                        return false;
+                    }
+                    log = FormRunner.Find(f, "txtLog").Text;
+                    return true;
+                });
+            }
+            finally
+            {
+                brokenService.Stop();
+                FormRunner.PlaceIni(null);
+            }
+
+            Assert.Contains("HATA: Error converting value {null} to type 'System.DateTime'", log);
+            Assert.Equal(1 + users.Count, before.Length);
+            Assert.Equal(before, File.ReadAllLines(table));
         }
 
         [Fact]
