@@ -62,27 +62,38 @@ namespace ZalraRix.Tests
             return s.Length > length ? s.Substring(0, length) : s;
         }
 
-        [Fact]
-        public void SyncStoresEveryPageAndASecondSyncReplacesTheRows()
+        /// <summary>Syncs twice through the form, running betweenSyncs in between; returns the log of the second sync.</summary>
+        private string SyncTwice(Action betweenSyncs, out string[] afterFirst, out string[] afterSecond)
         {
-            PlaceIni("dogru");
             string table = Path.Combine(_standIns.StoreDir, "TBL_CARI_EFATURA.tsv");
-            string[] afterFirst = null, afterSecond = null;
+            string[] first = null, second = null;
             string log = null;
             FormRunner.Run(Click, f =>
             {
                 if (!FormRunner.Find(f, "btnSync").Enabled)
                     return false;
-                if (afterFirst == null)
+                if (first == null)
                 {
-                    afterFirst = File.ReadAllLines(table);
+                    first = File.ReadAllLines(table);
+                    betweenSyncs();
                     Click(f);
                     return false;
                 }
-                afterSecond = File.ReadAllLines(table);
+                second = File.ReadAllLines(table);
                 log = FormRunner.Find(f, "txtLog").Text;
                 return true;
             });
+            afterFirst = first;
+            afterSecond = second;
+            return log;
+        }
+
+        [Fact]
+        public void SyncStoresEveryPageAndASecondSyncReplacesTheRows()
+        {
+            PlaceIni("dogru");
+            string[] afterFirst, afterSecond;
+            string log = SyncTwice(() => { }, out afterFirst, out afterSecond);
 
             JArray users = JArray.Parse(File.ReadAllText("users.json"));
             Assert.Contains("Tamamlandı. Toplam yazılan satır: " + users.Count, log);
@@ -113,25 +124,11 @@ namespace ZalraRix.Tests
             var brokenService = new EFaturaServiceStandIn(18092, "ADMIN", "dogru", brokenUsers, 2);
             brokenService.Start();
             PlaceIni("dogru");
-            string table = Path.Combine(_standIns.StoreDir, "TBL_CARI_EFATURA.tsv");
-            string[] before = null;
-            string log = null;
+            string[] before, after;
+            string log;
             try
             {
-                FormRunner.Run(Click, f =>
-                {
-                    if (!FormRunner.Find(f, "btnSync").Enabled)
-                        return false;
-                    if (before == null)
-                    {
-                        before = File.ReadAllLines(table);
-                        PlaceIni("dogru", 18092);
-                        Click(f);
-                        return false;
-                    }
-                    log = FormRunner.Find(f, "txtLog").Text;
-                    return true;
-                });
+                log = SyncTwice(() => PlaceIni("dogru", 18092), out before, out after);
             }
             finally
             {
@@ -141,7 +138,7 @@ namespace ZalraRix.Tests
 
             Assert.Contains("HATA: Error converting value {null} to type 'System.DateTime'", log);
             Assert.Equal(1 + users.Count, before.Length);
-            Assert.Equal(before, File.ReadAllLines(table));
+            Assert.Equal(before, after);
         }
 
         [Fact]
