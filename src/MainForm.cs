@@ -279,7 +279,7 @@ namespace ZalraRix
                     // Yerel kültüre bağlı kısa tarih biçimi kullanılır.
                     string syncZamani = DateTime.Today.ToShortDateString();
                     GalraviaIniWriter.SetKeyInSection(_iniPath, "EARCHIVE", "EFATURAGUNCELTARIH", syncZamani);
-                    AppendLog((_iniFileName ?? System.IO.Path.GetFileName(_iniPath))
+                    AppendLog((_iniFileName ?? Path.GetFileName(_iniPath))
                         + " [EARCHIVE] EFATURAGUNCELTARIH=" + syncZamani + " (Delphi DateToStr ile aynı yerel kısa tarih).");
                 }
                 catch (Exception ex)
@@ -417,19 +417,19 @@ namespace ZalraRix
             {
                 var r = rows[i];
                 table.Rows.Add(
-                    Truncate(V(r.ALIAS), 200),
+                    Truncate(EmptyIfNull(r.ALIAS), 200),
                     r.CREATEDATE,
-                    Truncate(V(r.IDENTIFIER), 20),
+                    Truncate(EmptyIfNull(r.IDENTIFIER), 20),
                     r.AKTIF,
-                    V(r.TITLE),
-                    Truncate(V(r.TYPE), 20),
+                    EmptyIfNull(r.TITLE),
+                    Truncate(EmptyIfNull(r.TYPE), 20),
                     r.UPDATEDATE);
             }
 
             return table;
         }
 
-        private static string V(string s)
+        private static string EmptyIfNull(string s)
         {
             return s ?? string.Empty;
         }
