@@ -28,14 +28,14 @@ namespace ZalraRix
             if (string.IsNullOrEmpty(startDirectory))
                 startDirectory = Environment.CurrentDirectory;
 
-            string barPath = Path.Combine(startDirectory, GalraViaIniName);
-            if (File.Exists(barPath))
+            string galraViaPath = Path.Combine(startDirectory, GalraViaIniName);
+            if (File.Exists(galraViaPath))
             {
                 return new AppIniInfo
                 {
                     AppDisplayName = "Galravia",
                     IniFileName = GalraViaIniName,
-                    IniPath = barPath
+                    IniPath = galraViaPath
                 };
             }
 
